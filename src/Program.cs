@@ -161,14 +161,14 @@ namespace satin_get_data_sql
         {
             try
             {
-                string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                WriteLog("satin-get-data.exe v" + version);
-
                 if (args.Length < 5)
                 {
                     Console.WriteLine("Not enough arguments provided.");
                     return;
                 }
+                SatinPath = args[0];
+                string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                WriteLog("satin-get-data.exe v" + version);
                 // int.Parse throws on a non-numeric argument, which Main's catch logs before any
                 // polling starts.
                 var state = new
@@ -179,7 +179,6 @@ namespace satin_get_data_sql
                     IpAddress = args[3],
                     Port = int.Parse(args[4])
                 };
-                SatinPath = state.Path;
                 DatabasePath = Path.Combine(SatinPath, "data", "SatinSync.sqlite");
                 WriteLog($"db path={DatabasePath}, {state.Path}, {state.ProcessId}, {state.Site}, {state.IpAddress}, {state.Port}");
                 InitializeDatabase(state.Site);
