@@ -4,7 +4,6 @@
 //     dotnet run --project stubs/dblog -- <port> <messages file>
 using System.Net;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 var listener = new HttpListener();
