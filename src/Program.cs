@@ -254,10 +254,7 @@ namespace satin_get_data_sql
 
         private static async Task RunApp(dynamic state)
         {
-            string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-
             int delay = 5000;
-            string SatinPath = state.Path;
             int ProcessId = state.ProcessId;
             int Site = state.Site;
             string ipAddress = state.IpAddress;
