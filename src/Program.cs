@@ -286,7 +286,7 @@ namespace satin_get_data_sql
 
                         using (var content = new StringContent(data, Encoding.UTF8, "application/json"))
                         {
-                            HttpResponseMessage response = await client.PostAsync(Environment.GetEnvironmentVariable("GET_DATA_URL") ?? $"https://api.vendor-sync.example/dblog/getData", content);
+                            HttpResponseMessage response = await client.PostAsync(Environment.GetEnvironmentVariable("GET_DATA_URL") ?? "https://api.vendor-sync.example/dblog/getData", content);
                             string jsonResponse = await response.Content.ReadAsStringAsync();
 
                             var responseData = JsonConvert.DeserializeObject<ResponseData>(jsonResponse);
